@@ -3,7 +3,6 @@ namespace Ixvera.Ctlrsvc.Bur
   using System;
   using System.IO;
   using System.Collections.Generic;
-  using Ixvera.Ctlrsvc.Hansi;
   using System.Runtime.InteropServices;
   using System.Threading;
   
