@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
-using Ixvera.Ctlrsvc.Bur;
 using Ixvera.IFace.Bur2i;
 
 namespace Ixvera.Ctlrsvc.Bur.Tests
