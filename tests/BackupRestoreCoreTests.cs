@@ -38,6 +38,50 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
+        public void CreateBackupCore_BacksUpEveryFileOfAStarDotStarItem_AndFailsWhereTheZipCantBeWritten()
+        {
+            string sourceDir = TestSetup.NewDir();
+            File.WriteAllText(Path.Combine(sourceDir, "a.trc"), "a");
+            File.WriteAllText(Path.Combine(sourceDir, "b.log"), "b");
+            string backupDataDir = TestSetup.NewDir();
+            List<string> backupItems = new List<string> { sourceDir + "/*.*" };
+
+            Assert.Equal(CreateResult.CrBRS_OK, new BurCreateBackup().CreateBackupCore(TestSetup.NewDir(), "backup.zip", backupItems,
+                backupDataDir, "host", TestSetup.NewIdentificationSet("familyA"), 5, 3));
+            Assert.Equal(new[] { "a.trc", "b.log" }, Directory.GetFiles(backupDataDir + sourceDir).Select(Path.GetFileName).OrderBy(name => name));
+
+            Assert.Equal(CreateResult.CrBRS_FileCreationError, new BurCreateBackup().CreateBackupCore(Path.Combine(TestSetup.NewDir(), "missing"), "backup.zip",
+                new List<string>(), TestSetup.NewDir(), "host", TestSetup.NewIdentificationSet("familyA"), 5, 3));
+        }
+
+        [Fact]
+        public void IUpdateCustomerNetwork_SetsDhcpOnlyWhenForced_AndKeepsTheHostNameWhenEmpty()
+        {
+            // the config.xml that the code reads: workingDir + "\\" + name, one flat name in the current folder on Linux
+            const string workingDir = "e:\\ixvera\\repro\\backupmanagement\\tmp";
+            string configXmlInBackup = workingDir + "\\" + BurHelper.GetConfigXmlNameInBackup();
+            const string adapterPath = "RES_ROOT/RES_SERVICES_SETTINGS/RES_LIST_NETWORK_ADAPTERS/RES_NETWORK_ADAPTER[@id='0']";
+            string backup = TestSetup.CreateBackup(TestSetup.NewDir(), "backup.zip", "familyA");
+            File.WriteAllText(configXmlInBackup, "<RES_ROOT><RES_SERVICES_SETTINGS><ATTR_PRINTER_NAME>host</ATTR_PRINTER_NAME><RES_LIST_NETWORK_ADAPTERS>"
+                + "<RES_NETWORK_ADAPTER id='0'><ATTR_DHCP_ENABLED>REM_FALSE</ATTR_DHCP_ENABLED></RES_NETWORK_ADAPTER></RES_LIST_NETWORK_ADAPTERS></RES_SERVICES_SETTINGS></RES_ROOT>");
+            try
+            {
+                Assert.True(mCore.IUpdateCustomerNetwork(backup, "", false));
+                Assert.Equal("host", BurHelper.GetPersistAttrStr(configXmlInBackup, "ATTR_PRINTER_NAME", "RES_ROOT/RES_SERVICES_SETTINGS"));
+                Assert.False(BurHelper.GetPersistAttrBool(configXmlInBackup, "ATTR_DHCP_ENABLED", adapterPath));
+
+                Assert.True(mCore.IUpdateCustomerNetwork(backup, "newhost", true));
+                Assert.Equal("newhost", BurHelper.GetPersistAttrStr(configXmlInBackup, "ATTR_PRINTER_NAME", "RES_ROOT/RES_SERVICES_SETTINGS"));
+                Assert.True(BurHelper.GetPersistAttrBool(configXmlInBackup, "ATTR_DHCP_ENABLED", adapterPath));
+            }
+            finally
+            {
+                File.Delete(configXmlInBackup);
+                Directory.Delete(workingDir, true);
+            }
+        }
+
+        [Fact]
         public void IGetBackupProperties_ReadsEveryBackupInAFolder_AndRefusesAZipWithoutIdentification()
         {
             string backupDir = TestSetup.NewDir();

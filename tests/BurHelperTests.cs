@@ -1,6 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using System.Xml;
 using Xunit;
 
@@ -70,6 +72,16 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
             File.WriteAllLines(configFile, new[] { "[Settings]", "Backup=Yes", "  Backup=Maybe", "Backup=Never" });
             Assert.False(BurHelper.ValidateBackupValuesInConfigXml(configFile, validValues, out errorLine));
             Assert.Equal("  Backup=Maybe", errorLine);
+        }
+
+        [Fact]
+        public void ExecuteCommandLine_ReadsALargeStandardErrorWithoutHanging()
+        {
+            // cmd.exe reports a missing script on standard error: here more than a pipe holds
+            Task<int> run = Task.Run(() => BurHelper.ExecuteCommandLine("\"" + new string('x', 100000) + ".cmd\""));
+
+            Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal(1, run.Result);
         }
 
         [Fact]

@@ -85,7 +85,10 @@ namespace Ixvera.Ctlrsvc.Bur
 
       Dus.Trace2("zipFileName: " + zipFileName + " " + backupPath + " " + backupFilename);
       BurBackupZipFile burBackupZipFile = new BurBackupZipFile();
-      burBackupZipFile.ZipAll(zipFileName, backupDataDir);
+      if (!burBackupZipFile.ZipAll(zipFileName, backupDataDir))
+      {
+        result = CreateResult.CrBRS_FileCreationError;
+      }
 
       return result;
     }
@@ -461,8 +464,8 @@ namespace Ixvera.Ctlrsvc.Bur
       string testFileExtension = Path.GetExtension(testFileName);
       
       bool filenameOk = ValidateName(testNameOnly, wildcardNameOnly);
-      // if no wildcard ext is defined -> ok
-      if (!String.IsNullOrEmpty(wildcardExtension) && wildcardExtension != testFileExtension)
+      // if no wildcard ext or the wildcard ext .* is defined -> ok
+      if (!String.IsNullOrEmpty(wildcardExtension) && wildcardExtension != ".*" && wildcardExtension != testFileExtension)
       {
         extensionOk = false;
       }
@@ -492,7 +495,7 @@ namespace Ixvera.Ctlrsvc.Bur
       else if (wildcardFileName.Contains("*"))
       {
         string search = wildcardFileName.Substring(0, wildcardFileName.IndexOf("*"));
-        if (testFileName.Contains(search))
+        if (testFileName.StartsWith(search, StringComparison.Ordinal))
         {
           retval = true;
         }

@@ -49,7 +49,7 @@ namespace Ixvera.Ctlrsvc.Bur
             bool error = false;
             try
             {
-                XmlTextWriter xmlWriter = new XmlTextWriter(mIdentxmlFileName, Encoding.UTF8);
+                using XmlTextWriter xmlWriter = new XmlTextWriter(mIdentxmlFileName, Encoding.UTF8);
 
                 xmlWriter.WriteStartDocument(true);
                 xmlWriter.Formatting = Formatting.Indented;

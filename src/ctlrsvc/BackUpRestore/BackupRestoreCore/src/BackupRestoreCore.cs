@@ -199,7 +199,11 @@ namespace Ixvera.Ctlrsvc.Bur
                 BurIdentification burIdentification = new BurIdentification(workingDir);
                 string identFileInBackup = workingDir + "\\" + burIdentification.GetIdentFileName();
                 Dus.Trace2("identFileInBackup: " + identFileInBackup);
-                if (BurHelper.UpdateAttributeFromXmlFile(configXmlInBackup, "ATTR_PRINTER_NAME", "RES_ROOT/RES_SERVICES_SETTINGS", newHostName))
+                if (String.IsNullOrEmpty(newHostName))
+                {
+                    Dus.Trace2("config.xml: ATTR_PRINTER_NAME unchanged");
+                }
+                else if (BurHelper.UpdateAttributeFromXmlFile(configXmlInBackup, "ATTR_PRINTER_NAME", "RES_ROOT/RES_SERVICES_SETTINGS", newHostName))
                 {
                     Dus.Trace2("config.xml: ATTR_PRINTER_NAME changed to: " + newHostName);
                 }
@@ -208,7 +212,7 @@ namespace Ixvera.Ctlrsvc.Bur
                     isSuccess = false;
                 }
 
-                if (BurHelper.HasAttributeInXmlFile(identFileInBackup, "HostName", "BackupIdentification"))
+                if (!String.IsNullOrEmpty(newHostName) && BurHelper.HasAttributeInXmlFile(identFileInBackup, "HostName", "BackupIdentification"))
                 {
                     if (BurHelper.UpdateAttributeFromXmlFile(identFileInBackup, "HostName", "BackupIdentification", newHostName))
                     {
@@ -223,7 +227,11 @@ namespace Ixvera.Ctlrsvc.Bur
                 {
                     Dus.Trace2("No need to update: " + identFileInBackup);
                 }
-                if (BurHelper.UpdateAttributeFromXmlFile(configXmlInBackup, "ATTR_DHCP_ENABLED", "RES_ROOT/RES_SERVICES_SETTINGS/RES_LIST_NETWORK_ADAPTERS/RES_NETWORK_ADAPTER[@id='0']", "REM_TRUE"))
+                if (!forceDhcp)
+                {
+                    Dus.Trace2("config.xml: ATTR_DHCP_ENABLED unchanged");
+                }
+                else if (BurHelper.UpdateAttributeFromXmlFile(configXmlInBackup, "ATTR_DHCP_ENABLED", "RES_ROOT/RES_SERVICES_SETTINGS/RES_LIST_NETWORK_ADAPTERS/RES_NETWORK_ADAPTER[@id='0']", "REM_TRUE"))
                 {
                     Dus.Trace2("config.xml: ATTR_DHCP_ENABLED changed to: REM_TRUE");
                 }

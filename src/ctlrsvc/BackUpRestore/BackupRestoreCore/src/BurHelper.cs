@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Management;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 
 
 namespace Ixvera.Ctlrsvc.Bur
@@ -302,8 +303,10 @@ namespace Ixvera.Ctlrsvc.Bur
             {
                 using (Process process = Process.Start(psi))
                 {
+                    // read standard error alongside standard output: a full pipe would block the command
+                    Task<string> retStdErrorTask = process.StandardError.ReadToEndAsync();
                     string retStdOut   = process.StandardOutput.ReadToEnd();
-                    string retStdError = process.StandardError.ReadToEnd();
+                    string retStdError = retStdErrorTask.Result;
                     if (retStdOut.Length != 0)
                     {
                         Dus.Trace2("ExecuteCommandLine stdout: " + retStdOut);
@@ -549,7 +552,7 @@ namespace Ixvera.Ctlrsvc.Bur
                 foreach (XmlNode xn in list)
                 {
                     XmlNode identNode = xn.SelectSingleNode( attributeIdName);
-                    Dus.Trace2("Update child " + identNode.InnerText);
+                    Dus.Trace2("Update child " + identNode?.InnerText);
                     XmlNode node = xn.SelectSingleNode( attibuteName);
                     if (node != null)
                     {

@@ -222,6 +222,7 @@ namespace Ixvera.Ctlrsvc.Bur
             {
                 burMoveScript.RenameScriptFileToFailed();
                 burRestoreRemScript.RenameScriptFileToFailed();
+                result = RestoreResult.InternalError;
                 Dus.Fatal("Unable to restore:: " + e, Dus.SDSCat.INTERNALWARNING);
             }
             return result;
