@@ -343,11 +343,11 @@ namespace Ixvera.Ctlrsvc.Bur
 
             try
             {
-                XmlNode bugTestNode = node.SelectSingleNode(xpathExpression);
+                XmlNode valueNode = node.SelectSingleNode(xpathExpression);
 
-                if (bugTestNode != null)
+                if (valueNode != null)
                 {
-                    result = bugTestNode.InnerText;
+                    result = valueNode.InnerText;
                 }
                 else
                 {

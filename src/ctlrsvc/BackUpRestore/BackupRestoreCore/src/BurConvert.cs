@@ -74,10 +74,10 @@ namespace Ixvera.Ctlrsvc.Bur
       if (!File.Exists(backupConvertXmlFile))
       {
         BurIdentification burIdentification = new BurIdentification(restoreWorkingDir);
-        int burMajVersion = 0;
-        int burMinVersion = 0;
+        int remStructureVersion = 0;
+        int systemMarkNumber = 0;
         IdentificationSet idSet;
-        if (!burIdentification.GetIdentificationSet(out idSet, out burMinVersion, out burMajVersion))
+        if (!burIdentification.GetIdentificationSet(out idSet, out systemMarkNumber, out remStructureVersion))
         {
           backupConvertXmlFile = BurHelper.GetBurScriptPath()  + "/" + idSet.SystemType +"/" + backupRemStructureVersion + "/convert.xml";
           Dus.Trace2("Use convert.xml as fix" + backupConvertXmlFile);  
@@ -205,13 +205,13 @@ namespace Ixvera.Ctlrsvc.Bur
         doc.Load(convertXmlFile);
 
         XmlNodeList remNodes = doc.SelectNodes(MNodeRemRestoreChangeSet);
-        bool uobsolete = false;
+        bool useObsolete = false;
         if(remNodes.Count == 0)
         {
           remNodes = doc.SelectNodes(MNodeRemStructureVersion);
           if(remNodes.Count != 0)
           {
-            uobsolete = true;
+            useObsolete = true;
             Dus.Trace2("Use obsolete NodeRemStructureVersion");
           }
         } 
@@ -219,7 +219,7 @@ namespace Ixvera.Ctlrsvc.Bur
         foreach (XmlNode node in remNodes)
         {
           string nodeId;
-          if(uobsolete)
+          if(useObsolete)
           {
             nodeId = node.Attributes[MNodeRemStructureVersionId].Value;
             Dus.Trace2("Use obsolete NodeRemStructureVersionId: " + nodeId);  

@@ -74,9 +74,9 @@ namespace Ixvera.Ctlrsvc.Bur
                             {
                                 Dus.Trace2("STEP 2: Create and run the convert_rem2.cmd script to fix version mismatch in the backed-up config.xml");
                                 BurConvert burConvert = new BurConvert();
-                                string convertDataFrom2To3 = BurHelper.GetBurScriptPath() + "/convert.xml";
+                                string systemConvertFile = BurHelper.GetBurScriptPath() + "/convert.xml";
                                 string cmdConvertSript = restoreWorkingDir + "\\convert_rem2.cmd";
-                                if (burConvert.CreateConvertScript(cmdConvertSript, convertDataFrom2To3, restoreWorkingDir) == false)
+                                if (burConvert.CreateConvertScript(cmdConvertSript, systemConvertFile, restoreWorkingDir) == false)
                                 {
                                     Dus.Trace2("failed to create the conversion script");
                                     result = RestoreResult.InternalError;
