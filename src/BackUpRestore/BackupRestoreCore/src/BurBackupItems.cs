@@ -254,7 +254,7 @@ namespace Ixvera.Ctlrsvc.Bur
             _mNetworkUserFiles.Add(BurHelper.GetOcerootNoDevice() + "\\tpsetups\\setup*.xml");
         }
 
-        private string GetpdlDir()
+        private string GetPdlDir()
         {
             if (string.IsNullOrEmpty(_mPdlDir))
             {
@@ -285,7 +285,7 @@ namespace Ixvera.Ctlrsvc.Bur
         {
             if (string.IsNullOrEmpty(_mColorDir))
             {
-                _mColorDir = GetpdlDir() + "\\cm";
+                _mColorDir = GetPdlDir() + "\\cm";
             }
             Dus.Trace2("mColorDir: " + _mColorDir);
             return _mColorDir;

@@ -130,7 +130,7 @@ namespace Ixvera.Ctlrsvc.Bur
             Dus.Trace2("Is a File " + backupObject);
             string objectPath = "";
             string objectFileName = "";
-            string objectFileNameNoExtention = "";
+            string objectFileNameNoExtension = "";
 
             // stip evertyhing after the last "\" -> result D:\Log1\Log2\Log3\*.*
             try 
@@ -141,8 +141,8 @@ namespace Ixvera.Ctlrsvc.Bur
               objectFileName = Path.GetFileName(objectName);
               Dus.Trace2("objectFileName:" + objectFileName);
 
-              objectFileNameNoExtention = Path.GetFileNameWithoutExtension(objectName);
-              Dus.Trace2("objectFileNameNoExtention: " + objectFileNameNoExtention);
+              objectFileNameNoExtension = Path.GetFileNameWithoutExtension(objectName);
+              Dus.Trace2("objectFileNameNoExtension: " + objectFileNameNoExtension);
             }
             catch (Exception ex) 
             {
@@ -152,7 +152,7 @@ namespace Ixvera.Ctlrsvc.Bur
 
             objectFullName = destinationPath + BurHelper.FilterDriveLetter(objectPath);
 
-            if (objectFileNameNoExtention.Contains("*"))
+            if (objectFileNameNoExtension.Contains("*"))
             {
               // wildcard handling
               Dus.Trace2("Lock and Copy wildcard files " + objectName);
@@ -165,7 +165,7 @@ namespace Ixvera.Ctlrsvc.Bur
                 Dus.Trace2("objectPath not found  " + objectPath);
               }
             }
-            else if (objectFileNameNoExtention == "config")
+            else if (objectFileNameNoExtension == "config")
             {
               Dus.Trace2("Lock and Copy config.xml " + objectName );
               objectFullName = destinationPath + BurHelper.FilterDriveLetter(objectName);

@@ -186,16 +186,16 @@ namespace Ixvera.Ctlrsvc.Bur
                     + MPatch));
                 identificationSet.ControllerSwVersion = controllerSwVersion;
 
-                BackupDateTime backupDataTime = new BackupDateTime();
-                backupDataTime.Year = Convert.ToInt32(GetXpathValue(identNode, MXpathDateTimeTimeStamp + MYear));
-                backupDataTime.Month = Convert.ToInt32(GetXpathValue(identNode, MXpathDateTimeTimeStamp + MMonth));
-                backupDataTime.Day = Convert.ToInt32(GetXpathValue(identNode, MXpathDateTimeTimeStamp + MDay));
-                backupDataTime.Hours = Convert.ToInt32(GetXpathValue(identNode, MXpathDateTimeTimeStamp + MHours));
-                backupDataTime.Minutes = Convert.ToInt32(GetXpathValue(identNode, MXpathDateTimeTimeStamp
+                BackupDateTime backupDateTime = new BackupDateTime();
+                backupDateTime.Year = Convert.ToInt32(GetXpathValue(identNode, MXpathDateTimeTimeStamp + MYear));
+                backupDateTime.Month = Convert.ToInt32(GetXpathValue(identNode, MXpathDateTimeTimeStamp + MMonth));
+                backupDateTime.Day = Convert.ToInt32(GetXpathValue(identNode, MXpathDateTimeTimeStamp + MDay));
+                backupDateTime.Hours = Convert.ToInt32(GetXpathValue(identNode, MXpathDateTimeTimeStamp + MHours));
+                backupDateTime.Minutes = Convert.ToInt32(GetXpathValue(identNode, MXpathDateTimeTimeStamp
                     + MMinutes));
-                backupDataTime.Seconds = Convert.ToInt32(GetXpathValue(identNode, MXpathDateTimeTimeStamp
+                backupDateTime.Seconds = Convert.ToInt32(GetXpathValue(identNode, MXpathDateTimeTimeStamp
                     + MSeconds));
-                identificationSet.TimeStamp = backupDataTime;
+                identificationSet.TimeStamp = backupDateTime;
 
                 identificationSet.SystemType = GetXpathValue(identNode, MSystemType);
                 identificationSet.ConfigType = GetXpathValue(identNode, MConfigType);

@@ -26,7 +26,7 @@ namespace Ixvera.Ctlrsvc.Bur
 
       if(success)
       {
-        FixMarkConvertions(workingRestorePath, ref backupConvertFile, backupRemStructureVersion);
+        FixMarkConversions(workingRestorePath, ref backupConvertFile, backupRemStructureVersion);
 
         if(File.Exists(backupConvertFile))
         {
@@ -66,7 +66,7 @@ namespace Ixvera.Ctlrsvc.Bur
       return retVal;
     }
 
-    public void FixMarkConvertions(string restoreWorkingDir, ref string backupConvertXmlFile, int backupRemStructureVersion)
+    public void FixMarkConversions(string restoreWorkingDir, ref string backupConvertXmlFile, int backupRemStructureVersion)
     {
       Dus.Trace2("FixMarkConvertions: " + restoreWorkingDir);
 

@@ -181,7 +181,7 @@ namespace Ixvera.Ctlrsvc.Bur
             return _mScriptsPath;
         }
 
-        public static string XsltErrroToStr(int error)
+        public static string XsltErrorToStr(int error)
         {
             switch(error) {
                     
@@ -244,25 +244,25 @@ namespace Ixvera.Ctlrsvc.Bur
         /// Rename the given file to its name with "_failed" appended.
         /// An existing "_failed" file is deleted first.
         /// </summary>
-        public static void RenameToFailed(string scrFileName)
+        public static void RenameToFailed(string srcFileName)
         {
-            string dstFileName = scrFileName + "_failed";  
+            string dstFileName = srcFileName + "_failed";  
             try
             {
                 File.Delete(dstFileName);
-                if (File.Exists(scrFileName))
+                if (File.Exists(srcFileName))
                 {
-                    File.Move(scrFileName, dstFileName);
+                    File.Move(srcFileName, dstFileName);
                 }
                 else
                 {
-                    Dus.Fatal("Unknown  file error: " + scrFileName, Dus.SDSCat.SysException);
+                    Dus.Fatal("Unknown  file error: " + srcFileName, Dus.SDSCat.SysException);
                 }
 
             }
             catch (Exception e)
             {
-                Dus.Fatal("Unable to rename: " + scrFileName + "To: " + dstFileName + e, Dus.SDSCat.SysException);
+                Dus.Fatal("Unable to rename: " + srcFileName + "To: " + dstFileName + e, Dus.SDSCat.SysException);
             }
         }
 
@@ -373,14 +373,14 @@ namespace Ixvera.Ctlrsvc.Bur
         }
 
         /// <summary>
-        /// Read xml checking resourcePath and read the attibuteName from it.
+        /// Read xml checking resourcePath and read the attributeName from it.
         /// Return value never null, but can be "";
         /// </summary>
         /// <param name="xmlDocument"></param>
-        /// <param name="attibuteName"></param>
+        /// <param name="attributeName"></param>
         /// <param name="nodeName"></param>
         /// <returns></returns>
-        public static string GetAttributeFromXmlFile(string xmlDocument, string attibuteName, string nodeName, out bool success)
+        public static string GetAttributeFromXmlFile(string xmlDocument, string attributeName, string nodeName, out bool success)
         {
             string attributeValue = "";
             success = false;
@@ -395,7 +395,7 @@ namespace Ixvera.Ctlrsvc.Bur
                 Dus.Assert(identNode != null, "cannot find identNode: " + nodeName);
 
                 // Find the node from document, which matched the specifies Xpath expression
-                XmlNode node = identNode.SelectSingleNode(attibuteName);
+                XmlNode node = identNode.SelectSingleNode(attributeName);
 
                 if (node != null)
                     {
@@ -404,12 +404,12 @@ namespace Ixvera.Ctlrsvc.Bur
                     }
                 else
                     {
-                        Dus.Trace2("Can't find attribute: "  + attibuteName);
+                        Dus.Trace2("Can't find attribute: "  + attributeName);
                     }
                 }
             catch (Exception e)
             {
-                Dus.Trace2("Exception: " + attibuteName + " : " + e);
+                Dus.Trace2("Exception: " + attributeName + " : " + e);
             }
 
             return attributeValue;
@@ -419,11 +419,11 @@ namespace Ixvera.Ctlrsvc.Bur
         /// Check existence of attribute and node.
         /// </summary>
         /// <param name="xmlDocument"></param>
-        /// <param name="attibuteName"></param>
+        /// <param name="attributeName"></param>
         /// <param name="nodeName"></param>
         /// <returns></returns>
         public static bool HasAttributeInXmlFile(  string xmlDocument,   
-                                                        string attibuteName,
+                                                        string attributeName,
                                                         string nodeName)
         {
             bool found = false;
@@ -438,7 +438,7 @@ namespace Ixvera.Ctlrsvc.Bur
                 XmlNode identNode = docXML.SelectSingleNode("/" + nodeName);
                 Dus.Assert(identNode != null, "cannot find identNode: "  + nodeName);
 
-                XmlNode node = identNode.SelectSingleNode(attibuteName);
+                XmlNode node = identNode.SelectSingleNode(attributeName);
 
                 if (node != null)
                 {
@@ -446,28 +446,28 @@ namespace Ixvera.Ctlrsvc.Bur
                 }
                 else
                 {
-                    Dus.Trace2(nodeName + " attribute: "  + attibuteName + " not found");
+                    Dus.Trace2(nodeName + " attribute: "  + attributeName + " not found");
                 }
             }
             catch (Exception e)
             {
-                Dus.Trace2("Exception: " + attibuteName + " : " + e);
+                Dus.Trace2("Exception: " + attributeName + " : " + e);
             }
 
             return found;
         }
 
         /// <summary>
-        /// Read xml checking nodeName, set the attibuteName in it to newValue and save the file.
+        /// Read xml checking nodeName, set the attributeName in it to newValue and save the file.
         /// Returns true on success.
         /// </summary>
         /// <param name="xmlFileName"></param>
-        /// <param name="attibuteName"></param>
+        /// <param name="attributeName"></param>
         /// <param name="nodeName"></param>
         /// <param name="newValue"></param>
         /// <returns></returns>
         public static bool UpdateAttributeFromXmlFile(string xmlFileName,   
-                                                        string attibuteName,
+                                                        string attributeName,
                                                         string nodeName,
                                                         string newValue)
         {
@@ -483,7 +483,7 @@ namespace Ixvera.Ctlrsvc.Bur
                 XmlNode identNode = docXML.SelectSingleNode("/" + nodeName);
                 Dus.Assert(identNode != null, "cannot find identNode: "  + nodeName);
 
-                XmlNode node = identNode.SelectSingleNode(attibuteName);
+                XmlNode node = identNode.SelectSingleNode(attributeName);
                 if (node != null)
                 {
                     node.InnerText = newValue;
@@ -492,46 +492,46 @@ namespace Ixvera.Ctlrsvc.Bur
                 }
                 else
                 {
-                    Dus.Trace2("Can't find attribute: "  + attibuteName);
+                    Dus.Trace2("Can't find attribute: "  + attributeName);
                 }
             }
             catch (Exception e)
             {
-                Dus.Trace2("Exception: " + attibuteName + " : " + e);
+                Dus.Trace2("Exception: " + attributeName + " : " + e);
             }
 
             return success;
         }
 
         public static bool UpdateAttributeFromXmlFileIfPresent(string xmlFileName,   
-                                                        string attibuteName,
+                                                        string attributeName,
                                                         string nodeName,
                                                         string newValue)
         {
             bool success = true;
-            if (HasAttributeInXmlFile(xmlFileName,attibuteName, nodeName))
+            if (HasAttributeInXmlFile(xmlFileName,attributeName, nodeName))
             {
-                success = UpdateAttributeFromXmlFile(xmlFileName, attibuteName, nodeName, newValue);
+                success = UpdateAttributeFromXmlFile(xmlFileName, attributeName, nodeName, newValue);
             }
             else
             {
-                Dus.Trace2(attibuteName + " not found in " + xmlFileName);
+                Dus.Trace2(attributeName + " not found in " + xmlFileName);
             }
             return success;
         }
 
         /// <summary>
-        /// Read xml, set the attibuteName to newValue in every node matching nodeName
+        /// Read xml, set the attributeName to newValue in every node matching nodeName
         /// and save the file. Returns true on success.
         /// </summary>
         /// <param name="xmlFileName"></param>
-        /// <param name="attibuteName"></param>
+        /// <param name="attributeName"></param>
         /// <param name="newValue"></param>
         /// <param name="nodeName"></param>
         /// <param name="attributeIdName"></param>
         /// <returns></returns>
         public static bool UpdateAllAttributeFromXmlFile(string xmlFileName,   
-                                                        string attibuteName,
+                                                        string attributeName,
                                                         string newValue,
                                                         string nodeName,
                                                         string attributeIdName)
@@ -553,10 +553,10 @@ namespace Ixvera.Ctlrsvc.Bur
                 {
                     XmlNode identNode = xn.SelectSingleNode( attributeIdName);
                     Dus.Trace2("Update child " + identNode?.InnerText);
-                    XmlNode node = xn.SelectSingleNode( attibuteName);
+                    XmlNode node = xn.SelectSingleNode( attributeName);
                     if (node != null)
                     {
-                        Dus.Trace2(attibuteName + " " + node.InnerText );
+                        Dus.Trace2(attributeName + " " + node.InnerText );
                         node.InnerText = newValue;
                     }
                 }
@@ -566,7 +566,7 @@ namespace Ixvera.Ctlrsvc.Bur
             }
             catch (Exception e)
             {
-                Dus.Trace2("Exception: " + attibuteName + " : " + e);
+                Dus.Trace2("Exception: " + attributeName + " : " + e);
             }
 
             return success;
@@ -687,9 +687,9 @@ namespace Ixvera.Ctlrsvc.Bur
                             {
                                 // found host, correct it
                                 bHostFound = true;
-                                ManagementBaseObject inputArrgs = ob.GetMethodParameters("Rename");
-                                inputArrgs["Name"] = newHostName;
-                                ManagementBaseObject output = ob.InvokeMethod("Rename", inputArrgs, null);
+                                ManagementBaseObject inputArgs = ob.GetMethodParameters("Rename");
+                                inputArgs["Name"] = newHostName;
+                                ManagementBaseObject output = ob.InvokeMethod("Rename", inputArgs, null);
 
                                 if (output != null && Convert.ToUInt32(output["ReturnValue"]) != 0)
                                 {
@@ -723,7 +723,7 @@ namespace Ixvera.Ctlrsvc.Bur
         {
             Dus.Trace2("");
             errorLine = "";
-            bool IsValid = true;
+            bool isValid = true;
             using (FileStream r = System.IO.File.OpenRead(filePath))
             {
                 StreamReader reader = new StreamReader(r);
@@ -748,7 +748,7 @@ namespace Ixvera.Ctlrsvc.Bur
                             {
                                 Dus.Trace2("Invalid Backup value found " + line);
                                 errorLine = line;
-                                IsValid =  false;
+                                isValid =  false;
                                 break;
                             }
                         }
@@ -756,8 +756,8 @@ namespace Ixvera.Ctlrsvc.Bur
                 }
                 r.Close();
             }
-            Dus.Trace2(IsValid.ToString());
-            return IsValid;
+            Dus.Trace2(isValid.ToString());
+            return isValid;
         }
     }
 }

@@ -75,15 +75,15 @@ namespace Ixvera.Ctlrsvc.Bur
                                 Dus.Trace2("STEP 2: Create and run the convert_rem2.cmd script to fix version mismatch in the backed-up config.xml");
                                 BurConvert burConvert = new BurConvert();
                                 string systemConvertFile = BurHelper.GetBurScriptPath() + "/convert.xml";
-                                string cmdConvertSript = restoreWorkingDir + "\\convert_rem2.cmd";
-                                if (burConvert.CreateConvertScript(cmdConvertSript, systemConvertFile, restoreWorkingDir) == false)
+                                string cmdConvertScript = restoreWorkingDir + "\\convert_rem2.cmd";
+                                if (burConvert.CreateConvertScript(cmdConvertScript, systemConvertFile, restoreWorkingDir) == false)
                                 {
                                     Dus.Trace2("failed to create the conversion script");
                                     result = RestoreResult.InternalError;
                                 }
                                 else
                                 {
-                                    if (burConvert.RunConversionScript(cmdConvertSript) == false)
+                                    if (burConvert.RunConversionScript(cmdConvertScript) == false)
                                     {
                                         Dus.Trace2("failed to run the conversion script");
                                         result = RestoreResult.InternalError;
@@ -102,9 +102,9 @@ namespace Ixvera.Ctlrsvc.Bur
                                         Dus.Trace2("STEP 4: Create and test the restoreMergeRem.cmd script to create a config.xml to use in the second restore fase");
                                         BurRestoreRemScript burRestoreRemScript = new BurRestoreRemScript(restoreWorkingDir);
                                         string backupConfigXmlFile = restoreWorkingDir + "\\" + BurHelper.GetConfigXmlNameInBackup();
-                                        string localzedConfigXmlFile = BurHelper.GetOceroot() + "\\bin\\" + BurHelper.GetCopyOfConfigXmlName();
+                                        string localizedConfigXmlFile = BurHelper.GetOceroot() + "\\bin\\" + BurHelper.GetCopyOfConfigXmlName();
                                         string restoreConfigXmlFile = restoreWorkingDir + "\\" + BurHelper.GetConfigXmlName();
-                                        if (burRestoreRemScript.CreateRestoreRemScript(backupConfigXmlFile, localzedConfigXmlFile, restoreConfigXmlFile, restoreType, false) == false)
+                                        if (burRestoreRemScript.CreateRestoreRemScript(backupConfigXmlFile, localizedConfigXmlFile, restoreConfigXmlFile, restoreType, false) == false)
                                         {
                                             result = RestoreResult.InternalError;
                                             Dus.Trace2("failed to merge the backup with the config.xml");
@@ -172,12 +172,12 @@ namespace Ixvera.Ctlrsvc.Bur
                             if (burRestoreRemScript.RunRestoreRemScript() == true)
                             {
                                 // ok, it can be deleted now..not needed anymore 
-                                burRestoreRemScript.RemoveSrcipt();
+                                burRestoreRemScript.RemoveScript();
 
                                 if (burMoveScript.ExecuteMoveObjectsAfterReboot() == true)
                                 {
                                     // well performed and ok, it can be deleted now..not needed anymore 
-                                    burMoveScript.RemoveSrcipt();
+                                    burMoveScript.RemoveScript();
 
                                     Dus.Trace2("Successful restored performed");
                                     Dus.SDSEventLog("A backup has been restored", Dus.SDSEvent.BACKUP_OPERATION_END_SUCCEEDED);

@@ -51,7 +51,7 @@ namespace Ixvera.Ctlrsvc.Bur
             bool isSuccess = exitCode == 0;
             if (!isSuccess)
             {
-                Dus.Trace2("restore merge script fails: " + BurHelper.XsltErrroToStr(exitCode));
+                Dus.Trace2("restore merge script fails: " + BurHelper.XsltErrorToStr(exitCode));
             }
             return isSuccess;
         }

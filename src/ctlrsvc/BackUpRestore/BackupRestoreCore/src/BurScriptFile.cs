@@ -23,7 +23,7 @@ namespace Ixvera.Ctlrsvc.Bur
         /// <summary>
         /// Delete the script.
         /// </summary>
-        public void RemoveSrcipt()
+        public void RemoveScript()
         {
             BurHelper.FileDelete(mScriptFileName);
         }
