@@ -276,7 +276,7 @@ namespace Ixvera.Ctlrsvc.Bur
         string[] pathFiles = Directory.GetFiles(sourcePath,"*.*",subdirinclusive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
         foreach (string pathFile in pathFiles)
         {
-          if (File.GetAttributes(pathFile).HasFlag(System.IO.FileAttributes.Directory))
+          if (File.GetAttributes(pathFile).HasFlag(FileAttributes.Directory))
           {
             string[] sourcePathTokens = sourcePath.Split(Path.DirectorySeparatorChar);
             string subSourceDirectory = sourcePathTokens[sourcePathTokens.Length-1];

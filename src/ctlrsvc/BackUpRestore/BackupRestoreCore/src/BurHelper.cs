@@ -32,14 +32,14 @@ namespace Ixvera.Ctlrsvc.Bur
             {
                 try
                 {
-                    if ( System.IO.Directory.Exists(dirName))
+                    if ( Directory.Exists(dirName))
                     {
                         Dus.Trace2("Delete and remove directory:" + dirName);
-                        System.IO.Directory.Delete(dirName, true);
+                        Directory.Delete(dirName, true);
                     }
 
                     Dus.Trace2("CreateDirectory: " + dirName);
-                    System.IO.Directory.CreateDirectory(dirName);
+                    Directory.CreateDirectory(dirName);
                     bSuccess = true;
                 }
                 catch (Exception e)
@@ -57,10 +57,10 @@ namespace Ixvera.Ctlrsvc.Bur
         {
             try
             {
-                if (!System.IO.Directory.Exists(dirName))
+                if (!Directory.Exists(dirName))
                 {
                     Dus.Trace2("CreateDirectory: " + dirName);
-                    System.IO.Directory.CreateDirectory(dirName);
+                    Directory.CreateDirectory(dirName);
                 }
             }
             catch (Exception e)
@@ -724,7 +724,7 @@ namespace Ixvera.Ctlrsvc.Bur
             Dus.Trace2("");
             errorLine = "";
             bool isValid = true;
-            using (FileStream r = System.IO.File.OpenRead(filePath))
+            using (FileStream r = File.OpenRead(filePath))
             {
                 StreamReader reader = new StreamReader(r);
                 while (!reader.EndOfStream)

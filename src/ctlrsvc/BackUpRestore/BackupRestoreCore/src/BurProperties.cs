@@ -15,10 +15,10 @@ namespace Ixvera.Ctlrsvc.Bur
             Dus.Trace2("Constructor");
         }
 
-        public Ixvera.IFace.Bur2i.PropertiesResult GetBackupProperties(string backupDir, string restorePath, List<IdentificationSet> indentificationSetList)
+        public PropertiesResult GetBackupProperties(string backupDir, string restorePath, List<IdentificationSet> indentificationSetList)
         {
             Dus.Trace2();
-            PropertiesResult result = Ixvera.IFace.Bur2i.PropertiesResult.Ok;
+            PropertiesResult result = PropertiesResult.Ok;
             int dummySystemMarkNumber;
             int dummyRemStructureVersion;
             //++ SFU-14032
@@ -39,23 +39,23 @@ namespace Ixvera.Ctlrsvc.Bur
             return result;
         }
 
-        public Ixvera.IFace.Bur2i.PropertiesResult GetBackupFileProperties(string backupFileName, string restorePath, List<IdentificationSet> indentificationSetList,
+        public PropertiesResult GetBackupFileProperties(string backupFileName, string restorePath, List<IdentificationSet> indentificationSetList,
             out int systemMarkNumber, out int remStructureVersion)
         {
             Dus.Trace2();
-            PropertiesResult result = Ixvera.IFace.Bur2i.PropertiesResult.Ok;
+            PropertiesResult result = PropertiesResult.Ok;
             remStructureVersion = -1;
             systemMarkNumber = 0; // invalid/untested
 
             if (!File.Exists(backupFileName))
             {
                 Dus.Trace2("File not present: " + backupFileName);
-                result = Ixvera.IFace.Bur2i.PropertiesResult.FileNotFound;
+                result = PropertiesResult.FileNotFound;
             }
             BurIdentification bi = new BurIdentification(restorePath);
             BurBackupZipFile burBackupZipFile = new BurBackupZipFile();
 
-            if (result == Ixvera.IFace.Bur2i.PropertiesResult.Ok)
+            if (result == PropertiesResult.Ok)
             {
                 Dus.Trace2("cleanDirectory: " + restorePath);
                 BurHelper.CleanDirectory(restorePath);
@@ -66,7 +66,7 @@ namespace Ixvera.Ctlrsvc.Bur
                     IdentificationSet identSetBackup;
                     if (bi.GetIdentificationSet(out identSetBackup, out systemMarkNumber, out remStructureVersion))
                     { 
-                        result = Ixvera.IFace.Bur2i.PropertiesResult.InvalidIdentification;
+                        result = PropertiesResult.InvalidIdentification;
                     }
                     else
                     {
@@ -96,7 +96,7 @@ namespace Ixvera.Ctlrsvc.Bur
                     }
                 }
                 else
-                    result = Ixvera.IFace.Bur2i.PropertiesResult.InvalidIdentification;
+                    result = PropertiesResult.InvalidIdentification;
             }
 
             Dus.Trace2("result: " + result);

@@ -22,34 +22,34 @@ namespace Ixvera.Ctlrsvc.Bur
             Dus.Trace2("Constructor");
         }
 
-        public Ixvera.IFace.Bur2i.RestoreResult PrepareRestoreBackupImpl(string restoreWorkingDir, RestoreType restoreType, string backupFileName, List<string> cleanItemsConfidential, List<string> restoreItems, int systemMark, string accountingLogDir)
+        public RestoreResult PrepareRestoreBackupImpl(string restoreWorkingDir, RestoreType restoreType, string backupFileName, List<string> cleanItemsConfidential, List<string> restoreItems, int systemMark, string accountingLogDir)
         {
-            RestoreResult result = Ixvera.IFace.Bur2i.RestoreResult.Ok;
+            RestoreResult result = RestoreResult.Ok;
 
             if (smRebootRequired == true)
             {
                 Dus.Trace2("REBOOT REQUIRED due to a previous restore of a client");
-                result = Ixvera.IFace.Bur2i.RestoreResult.RebootNotDone;
+                result = RestoreResult.RebootNotDone;
             }
             else
             {
                 Dus.Trace2("STEP 1: Unzip the backup into: " + restoreWorkingDir);
 
-                Ixvera.Ctlrsvc.Bur.BurBackupZipFile burBackupZipFile = new BurBackupZipFile();
+                BurBackupZipFile burBackupZipFile = new BurBackupZipFile();
                 if (!File.Exists(backupFileName))
                 {
                     Dus.Trace2("zip file not present: " + backupFileName);
-                    result = Ixvera.IFace.Bur2i.RestoreResult.FileNotFound;
+                    result = RestoreResult.FileNotFound;
                 }
                 else
                 {
                     Dus.Trace2("cleanDirectory: " + restoreWorkingDir);
-                    Ixvera.Ctlrsvc.Bur.BurHelper.CleanDirectory(restoreWorkingDir);
+                    BurHelper.CleanDirectory(restoreWorkingDir);
                     if (burBackupZipFile.UnZipAll(backupFileName, restoreWorkingDir) == false)
                     {
                         // there are no file for restore
                         Dus.Trace2("Can't unzip: " + backupFileName);
-                        result = Ixvera.IFace.Bur2i.RestoreResult.InternalError;
+                        result = RestoreResult.InternalError;
                     }
                     else
                     {
@@ -144,10 +144,10 @@ namespace Ixvera.Ctlrsvc.Bur
             return result;
         }
 
-        public Ixvera.IFace.Bur2i.RestoreResult FinishRestoreBackupBeforeRestartImpl(string restoreWorkingDir)
+        public RestoreResult FinishRestoreBackupBeforeRestartImpl(string restoreWorkingDir)
         {
             Dus.Trace2();
-            RestoreResult result = Ixvera.IFace.Bur2i.RestoreResult.Ok;
+            RestoreResult result = RestoreResult.Ok;
             BurMoveScript burMoveScript = new BurMoveScript(restoreWorkingDir);
             BurRestoreRemScript burRestoreRemScript = new BurRestoreRemScript(restoreWorkingDir);
             try
@@ -341,7 +341,7 @@ namespace Ixvera.Ctlrsvc.Bur
             Dus.Trace2("ChangeAccessRightsOfFile: " + filepathToChange);
             string aclCmd = "%SystemRoot%\\system32\\icacls.exe \"" + filepathToChange + "\" /grant BUILTIN\\Users:F";
             Dus.Trace2("Perform aclCmd: " + aclCmd);
-            int aclResult = Ixvera.Ctlrsvc.Bur.BurHelper.ExecuteCommandLine(aclCmd);
+            int aclResult = BurHelper.ExecuteCommandLine(aclCmd);
             switch (aclResult)
             {
                 case 0:
