@@ -109,7 +109,7 @@ namespace Ixvera.Ctlrsvc.Bur
         foreach (string backupObject in backupObjects)
         {
           Dus.Trace2("createConfigSnapshot object " + backupObject);
-          string[] BupsetParam = backupObject.Split(new Char[] { '>' }); 
+          string[] BupsetParam = backupObject.Split(BurBackupItems.DestinationCharacter);
 
           string objectName = BupsetParam[0];
           string objectFullName;

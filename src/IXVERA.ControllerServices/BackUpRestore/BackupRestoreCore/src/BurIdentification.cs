@@ -32,8 +32,7 @@ namespace Ixvera.Ctlrsvc.Bur
         public bool HasIdentificationFile()
         {
             Dus.Trace2("MIdentFileName: " + mIdentxmlFileName);
-            bool result = File.Exists(mIdentxmlFileName);
-            return result;
+            return File.Exists(mIdentxmlFileName);
         }
 
         /// <summary>
