@@ -109,9 +109,9 @@ namespace Ixvera.Ctlrsvc.Bur
         foreach (string backupObject in backupObjects)
         {
           Dus.Trace2("createConfigSnapshot object " + backupObject);
-          string[] BupsetParam = backupObject.Split(BurBackupItems.DestinationCharacter);
+          string[] backupObjectParts = backupObject.Split(BurBackupItems.DestinationCharacter);
 
-          string objectName = BupsetParam[0];
+          string objectName = backupObjectParts[0];
           string objectFullName;
           if (Directory.Exists(objectName))
           {            
